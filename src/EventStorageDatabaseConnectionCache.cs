@@ -12,7 +12,6 @@ namespace ArchestrAEvents.EventStorage.Contract
     using ArchestrAEvents.Contract;
     using ArchestrAEvents.EventStorage;
     using ArchestrAEvents.EventStorage.Contract.Properties;
-    using ArchestrAEvents.Messages.Contract;
     using ArchestrAServices.ASBContract;
 
     /// <summary>

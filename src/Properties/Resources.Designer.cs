@@ -494,7 +494,7 @@ namespace ArchestrAEvents.EventStorage.Contract.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to [{0}].[{1}].[{2}].
+        ///   Looks up a localized string similar to @TableName.
         /// </summary>
         internal static string ParameterTableName {
             get {
