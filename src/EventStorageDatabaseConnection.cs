@@ -319,8 +319,8 @@ namespace ArchestrAEvents.EventStorage.Contract
         private bool IsMaximumCountReached()
         {
             long totalCount = 0;
-            totalCount = this.GetRowCount(ArchestrAEvents.EventStorage.Contract.Properties.Resources.AlarmMasterTable);
-            totalCount += this.GetRowCount(ArchestrAEvents.EventStorage.Contract.Properties.Resources.EventsTable);
+            totalCount = this.GetRowCount(string.Format(CultureInfo.InvariantCulture, ArchestrAEvents.EventStorage.Contract.Properties.Resources.AlarmMasterTable, this.connection.Database));
+            totalCount += this.GetRowCount(string.Format(CultureInfo.InvariantCulture, ArchestrAEvents.EventStorage.Contract.Properties.Resources.EventsTable, this.connection.Database));
 
             this.logger.Trace("Total Events And Alarms Count {0}", totalCount);
             // The limit compares the sum of the alarm master rows and the event rows, not each
@@ -339,7 +339,7 @@ namespace ArchestrAEvents.EventStorage.Contract
 
             using (SqlCommand sqlCommand = new SqlCommand(ArchestrAEvents.EventStorage.Contract.Properties.Resources.GetRowCount, this.connection))
             {
-                sqlCommand.CommandType = CommandType.StoredProcedure;
+                sqlCommand.CommandType = CommandType.Text;
                 SqlParameter parameter = new SqlParameter()
                 {
                     ParameterName = ArchestrAEvents.EventStorage.Contract.Properties.Resources.ParameterTableName,
@@ -447,7 +447,7 @@ namespace ArchestrAEvents.EventStorage.Contract
                 // Events table.
                 var eventRow = eventTable.AsEnumerable().ElementAt(rowVal - 1);
                 this.logger.Trace("Error while storing events - EventTime={0} TagName={1} EventValue={2}",
-                                  eventRow.Field<DateTime>(eventTable.Columns["EventTime"]).ToString(),
+                                  eventRow.Field<DateTime>(eventTable.Columns[ArchestrAEvents.EventStorage.Contract.Properties.Resources.EventTimeColumn]).ToString(),
                                   eventRow.Field<string>(eventTable.Columns["TagName"]),
                                   eventRow.Field<double?>(eventTable.Columns["EventValue"]));
             }
@@ -481,8 +481,9 @@ namespace ArchestrAEvents.EventStorage.Contract
                 catch (SqlException ex)
                 {
                     // Number -2 is the SqlClient timeout. The loop is left with retry set, and the
-                    // smaller batch size is tried after the loop.
-                    if (ex.Number == -2)//TimeOut value
+                    // smaller batch size is tried after the loop. At a size of 50 or less the
+                    // timeout is passed to the caller like any other SQL error.
+                    if (ex.Number == -2 && batchSize > 50)//TimeOut value
                     {
                         retry = true;
                     }
@@ -511,9 +512,7 @@ namespace ArchestrAEvents.EventStorage.Contract
             }
 
             // Only a timeout leads here. The batch size halves on each retry, so 4000 becomes
-            // 2000, then 1000, and so on. Once the size is 50 or less, a timeout is no longer
-            // retried and the method returns without throwing, so the caller still reports
-            // success.
+            // 2000, then 1000, and so on, down to 50 or less.
             if (retry && batchSize > 50)
             {
                 this.logger.Trace("Retrying {0} events with batch size {1} ", eventBatchCount, batchSize / 2);
