@@ -4,10 +4,6 @@ namespace ArchestrAServices.ASBContract
 {
     public enum ItemChoiceType
     {
-        Boolean,
-        DateTime,
-        Double,
-        Int32,
         String,
     }
 

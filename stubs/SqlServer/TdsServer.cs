@@ -600,7 +600,7 @@ namespace SqlServerStandIn
                     case 0x68:
                         return bytes[0] != 0;
                     case 0x6D:
-                        return length == 8 ? BitConverter.ToDouble(bytes, 0) : BitConverter.ToSingle(bytes, 0);
+                        return BitConverter.ToDouble(bytes, 0);
                     case 0x2A:
                         long time = 0;
                         for (int i = length - 4; i >= 0; i--)
@@ -611,9 +611,7 @@ namespace SqlServerStandIn
                         int days = bytes[length - 3] | (bytes[length - 2] << 8) | (bytes[length - 1] << 16);
                         return new DateTime(days * TimeSpan.TicksPerDay + (time * (long)Math.Pow(10, 7 - info[1])));
                     case 0x6F:
-                        return length == 8
-                            ? new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(bytes, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(bytes, 4) * 10 / 3.0))
-                            : new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(bytes, 0)).AddMinutes(BitConverter.ToUInt16(bytes, 2));
+                        return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(bytes, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(bytes, 4) * 10 / 3.0));
                     default:
                         return length == 1 ? bytes[0] : length == 2 ? BitConverter.ToInt16(bytes, 0) : length == 4 ? BitConverter.ToInt32(bytes, 0) : (object)BitConverter.ToInt64(bytes, 0);
                 }
