@@ -359,7 +359,7 @@ namespace ArchestrAEvents.EventStorage.Contract
             dr.SetField(Resources.EventLimitColumn, DBNull.Value);
             dr.SetField(Resources.ValueStringColumn, item.GetPropertyValue("ValueString").Truncate(131));
             dr.SetField(Resources.LimitStringColumn, item.GetPropertyValue("PreviousValueString").Truncate(131));
-            dr.SetField(Resources.OperatorNameColumn, item.GetPropertyValue("User_NodeName").Truncate(32));
+            dr.SetField(Resources.OperatorNodeColumn, item.GetPropertyValue("User_NodeName").Truncate(32));
             dr.SetField(Resources.User2Column, item.GetPropertyValue<double?>("User2", null));
 
             string verifierName = item.GetPropertyValue("Verifier_Name");
@@ -381,15 +381,15 @@ namespace ArchestrAEvents.EventStorage.Contract
                 string opDomain = domainFromUserAccount + "," + verifierDomain;
                 dr.SetField(Resources.OperatorFullNameColumn, fullName.Truncate(255));
                 dr.SetField(Resources.OperatorDomainColumn, opDomain.Truncate(155));
-                // OperatorNode receives the name parts of the accounts joined by a comma, cut to
+                // OperatorName receives the name parts of the accounts joined by a comma, cut to
                 // 32 characters.
-                dr.SetField(Resources.OperatorNodeColumn, (opNameFromUserAccount + "," + verifierAccountName).Truncate(32));
+                dr.SetField(Resources.OperatorNameColumn, (opNameFromUserAccount + "," + verifierAccountName).Truncate(32));
             }
             else
             {
                 dr.SetField(Resources.OperatorFullNameColumn, item.GetPropertyValue("User_Name").Truncate(255));
                 dr.SetField(Resources.OperatorDomainColumn, domainFromUserAccount.Truncate(155));
-                dr.SetField(Resources.OperatorNodeColumn, opNameFromUserAccount.Truncate(32));
+                dr.SetField(Resources.OperatorNameColumn, opNameFromUserAccount.Truncate(32));
             }
 
             FillUnMappedAlarmEventDataRow(item, dr);

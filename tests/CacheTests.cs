@@ -28,7 +28,7 @@ namespace EventStorage.Tests
             var cache = new EventStorageDatabaseConnectionCache();
             string error;
             Assert.True(cache.Initialize("Data Source=127.0.0.1,1433", out error));
-            var written = TestEvents.Make("Application.Write", "Source_ProcessVariable=Tank1.Level", "ValueString=42.5", "User_Account=PLANT\\jsmith", "User_Name=John Smith", "Priority=500", "Shift=B");
+            var written = TestEvents.Make("Application.Write", "Source_ProcessVariable=Tank1.Level", "ValueString=42.5", "User_Account=PLANT\\jsmith", "User_NodeName=HMI07", "User_Name=John Smith", "Priority=500", "Shift=B");
             var verified = TestEvents.Make("Application.Write", "User_Account=PLANT\\jsmith", "User_Name=John Smith", "Verifier_Name=Jane Roe", "Verifier_Account=QA\\jroe");
             var set = TestEvents.Make("Alarm.Set", "IsAlarm=True", "Alarm_ID=6f1c2a10-3b4d-4e5f-8a9b-0c1d2e3f4a5b", "Source_ProcessVariable=Tank1.Level", "Source_ConditionVariable=Tank1.Level.Hi", "Alarm_State=ACK_ALM", "Alarm_UnAckDurationMs=90061001", "User_Account=PLANT\\jsmith", "Batch=7");
             var cleared = TestEvents.Make(null, "IsAlarm=True", "Alarm_ID=0a9b8c7d-6e5f-4a3b-2c1d-0e9f8a7b6c5d", "Source_ConditionVariable=Valve3.Fault", "InTouchType=Alarm.Clear", "Alarm_IsSilenced=True");
@@ -47,13 +47,14 @@ namespace EventStorage.Tests
             Assert.Equal("Tank1.Level", events[0]["TagName"]);
             Assert.Equal(42.5, events[0]["EventValue"]);
             Assert.Equal((short)500, events[0]["EventPriority"]);
-            Assert.Equal("jsmith", events[0]["OperatorNode"]);
+            Assert.Equal("jsmith", events[0]["OperatorName"]);
+            Assert.Equal("HMI07", events[0]["OperatorNode"]);
             Assert.Equal("PLANT", events[0]["OperatorDomain"]);
             Assert.Equal("John Smith", events[0]["OperatorFullName"]);
             Assert.Equal("Shift|String|1|B", events[0]["User3"]);
             Assert.Equal("John Smith,Jane Roe", events[1]["OperatorFullName"]);
             Assert.Equal("PLANT,QA", events[1]["OperatorDomain"]);
-            Assert.Equal("jsmith,jroe", events[1]["OperatorNode"]);
+            Assert.Equal("jsmith,jroe", events[1]["OperatorName"]);
 
             var alarms = dataSet.Tables["Alarms"].Rows;
             Assert.Equal(2, alarms.Count);
