@@ -286,13 +286,21 @@ namespace ArchestrAEvents.EventStorage.Contract
         {
             // LastMonitoredTime is kept in the shared cache, so it is shared by every connection
             // that uses the same cache. It is updated before the count is checked, so a failed
-            // count waits another hour.
+            // count waits another hour. The batch is already committed, so a failed count is only
+            // logged and does not fail it.
             if (DateTime.Now >= LastMonitoredTime.AddHours(1d))
             {
                 this.LastMonitoredTime = DateTime.Now;
-                if (this.IsMaximumCountReached())
+                try
                 {
-                    this.logger.Warning("Consider purging or archiving old stored Alarms & Events data to maintain storage & retrieval performance");
+                    if (this.IsMaximumCountReached())
+                    {
+                        this.logger.Warning("Consider purging or archiving old stored Alarms & Events data to maintain storage & retrieval performance");
+                    }
+                }
+                catch (Exception ex)
+                {
+                    this.logger.Warning("{0}\n{1}", ex.Message, ex.StackTrace);
                 }
             }
         }
