@@ -209,8 +209,9 @@ namespace ArchestrAEvents.EventStorage.Contract
                 var totalTimeSpan = DateTime.Now - this.startTime;
 
                 // Argument {4} is the alarm count and is placed last in the list. Events are the
-                // entries where IsAlarm is false or missing.
-                this.logger.Trace("{0} Events and {4} Alarms saved to database. elsapsed time({1:00}:{2:00}:{3:000})", eventBatch.Count(e => !e.GetPropertyValue<bool>("IsAlarm", false)), totalTimeSpan.Minutes, totalTimeSpan.Seconds, totalTimeSpan.Milliseconds, eventBatch.Count(e => e.GetPropertyValue<bool>("IsAlarm", false)));
+                // entries where IsAlarm is false or missing; null entries, which GetEventDataSet
+                // drops, count as neither.
+                this.logger.Trace("{0} Events and {4} Alarms saved to database. elsapsed time({1:00}:{2:00}:{3:000})", eventBatch.Count(e => e != null && !e.GetPropertyValue<bool>("IsAlarm", false)), totalTimeSpan.Minutes, totalTimeSpan.Seconds, totalTimeSpan.Milliseconds, eventBatch.Count(e => e != null && e.GetPropertyValue<bool>("IsAlarm", false)));
 
                 if (this.isEventTraceEnabled)
                 {

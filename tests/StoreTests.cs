@@ -48,7 +48,7 @@ namespace EventStorage.Tests
             using (var connection = Open(server.Port, "False", 1000))
             using (var console = new ConsoleCapture())
             {
-                Assert.True(connection.StoreEventBatch(new[] { written, set, started }, out error), error);
+                Assert.True(connection.StoreEventBatch(new[] { written, set, null, started }, out error), error);
                 Assert.Contains("2 Events and 1 Alarms saved to database", console.Text);
 
                 var events = server.Rows(Database, TdsServer.EventsTable);
