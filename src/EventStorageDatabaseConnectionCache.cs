@@ -277,8 +277,8 @@ namespace ArchestrAEvents.EventStorage.Contract
             // The item Type takes precedence, and InTouchType is used only when Type is null or
             // empty. The result is cut to the 4-character column.
             dr.SetField(Resources.AlarmTransitionColumn, GetTransitionState(string.IsNullOrEmpty(trueEventType) ? item.GetPropertyValue<string>("InTouchType", string.Empty) : trueEventType).Truncate(4));
-            DateTime.SpecifyKind(item.EventTime, DateTimeKind.Utc);
-            dr.SetField(Resources.AlarmTimeColumn, item.EventTime);
+            DateTime eventTime = DateTime.SpecifyKind(item.EventTime, DateTimeKind.Utc);
+            dr.SetField(Resources.AlarmTimeColumn, eventTime);
             dr.SetField(Resources.AlarmTimeFracSecColumn, GetTimeFracSec(item.EventTime));
             dr.SetField(Resources.AlarmTimezoneoffsetColumn, item.GetPropertyValue("EventTimeUTCOffsetMins"));
             dr.SetField(Resources.AlarmDaylightadjustmentColumn, 0);
@@ -345,8 +345,8 @@ namespace ArchestrAEvents.EventStorage.Contract
             dr.SetField(Resources.GroupNameColumn, item.GetPropertyValue("Source_Area").Truncate(32));
             dr.SetField(Resources.TagNameColumn, item.GetPropertyValue("Source_ProcessVariable").Truncate(132));
             dr.SetField(Resources.EventPriorityColumn, item.GetPropertyValue<int?>("Priority", 0));
-            DateTime.SpecifyKind(item.EventTime, DateTimeKind.Utc);
-            dr.SetField(Resources.EventTimeColumn, item.EventTime);
+            DateTime eventTime = DateTime.SpecifyKind(item.EventTime, DateTimeKind.Utc);
+            dr.SetField(Resources.EventTimeColumn, eventTime);
             dr.SetField(Resources.EventTimeFracSecColumn, GetTimeFracSec(item.EventTime));
             dr.SetField(Resources.EventTimeZoneOffSetColumn, item.GetPropertyValue("EventTimeUTCOffsetMins"));
             dr.SetField(Resources.EventDaylightAdjustmentColumn, 0);
