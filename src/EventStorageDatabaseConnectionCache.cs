@@ -428,7 +428,7 @@ namespace ArchestrAEvents.EventStorage.Contract
             string name = string.Empty;
 
             /* Exclude middleware reserved properties from unmapped table columns. Append extra properties if present */
-            foreach (NamedValue property in item.Properties.Where(s => !s.Name.Equals(mappedAlarmEventProperties.FirstOrDefault(p => p.Equals(s.Name)))))
+            foreach (NamedValue property in item.Properties.Where(s => !s.Name.Equals(mappedAlarmEventProperties.FirstOrDefault(p => p.Equals(s.Name, StringComparison.OrdinalIgnoreCase)), StringComparison.OrdinalIgnoreCase)))
             {
                 name = item.GetPropertyValue(property.Name);
                 if (!string.IsNullOrEmpty(name))
@@ -671,8 +671,8 @@ namespace ArchestrAEvents.EventStorage.Contract
             mappedAlarmEventProperties.Add("User_NodeName");
             mappedAlarmEventProperties.Add("User_Name");
             mappedAlarmEventProperties.Add("User_Account");
-            // Names in this list are compared case-sensitively when excluding properties from the
-            // packed column.
+            // Names in this list are compared ignoring case when excluding properties from the
+            // packed column, as properties are looked up.
             mappedAlarmEventProperties.Add("IntouchType");
             mappedAlarmEventProperties.Add("Alarm_UnAckDurationMs");
             mappedAlarmEventProperties.Add("Comment");
