@@ -158,13 +158,16 @@ namespace ArchestrAEvents.EventStorage.Contract
                 this.eventStorageDatabaseConnectionCache = sharedCache ?? throw new ArgumentNullException("sharedCache", ArchestrAEvents.EventStorage.Contract.Properties.Resources.CacheArgumentNull);
                 this.logger = ArchestrALogger.GetInstance(ArchestrAEvents.EventStorage.Contract.Properties.Resources.LoggerIdentity);
 
-                var registryKey = Registry.LocalMachine.OpenSubKey(
+                using (var registryKey = Registry.LocalMachine.OpenSubKey(
                                       "SOFTWARE\\ArchestrA\\Historian\\Programs\\aahEventStorage",
-                                      false);
-                // If the value is missing, tracing is off. If the key itself is missing,
-                // registryKey is null, and Initialize returns false with the error message.
-                var value = registryKey.GetValue("TraceEvents", false);
-                this.isEventTraceEnabled = Convert.ToBoolean(value, CultureInfo.InvariantCulture);
+                                      false))
+                {
+                    // If the value is missing, tracing is off. If the key itself is missing,
+                    // registryKey is null, and Initialize returns false with the error message.
+                    var value = registryKey.GetValue("TraceEvents", false);
+                    this.isEventTraceEnabled = Convert.ToBoolean(value, CultureInfo.InvariantCulture);
+                }
+
                 // This reads the same registry key again. It sets the purge limit and the tag-name
                 // option in the shared cache.
                 GetRegistryOrDefaultValues();
@@ -308,21 +311,23 @@ namespace ArchestrAEvents.EventStorage.Contract
 
         private void GetRegistryOrDefaultValues()
         {
-            var registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\ArchestrA\\Historian\\Programs\\aahEventStorage", false);
-            // If the value is missing, 4,000,000 is used. A value that is present but empty also
-            // falls back to that default. A value that is not numeric throws, and Initialize then
-            // fails.
-            var registryValue = registryKey.GetValue("ArchivePurgeRecordsLimit", 4000000);
-
-            if (string.IsNullOrEmpty(Convert.ToString(registryValue, CultureInfo.InvariantCulture)))
+            using (var registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\ArchestrA\\Historian\\Programs\\aahEventStorage", false))
             {
-                registryValue = 4000000;
+                // If the value is missing, 4,000,000 is used. A value that is present but empty also
+                // falls back to that default. A value that is not numeric throws, and Initialize then
+                // fails.
+                var registryValue = registryKey.GetValue("ArchivePurgeRecordsLimit", 4000000);
+
+                if (string.IsNullOrEmpty(Convert.ToString(registryValue, CultureInfo.InvariantCulture)))
+                {
+                    registryValue = 4000000;
+                }
+
+                this.archPurgeRecordsLimit = Convert.ToInt32(registryValue, CultureInfo.InvariantCulture);
+
+                var registryValueForUseConditionVariableAsTagnames = registryKey.GetValue("UseConditionVariableAsTagnames", false);
+                this.UseConditionVariableAsTagnames = Convert.ToBoolean(registryValueForUseConditionVariableAsTagnames, CultureInfo.InvariantCulture);
             }
-
-            this.archPurgeRecordsLimit = Convert.ToInt32(registryValue, CultureInfo.InvariantCulture);
-
-            var registryValueForUseConditionVariableAsTagnames = registryKey.GetValue("UseConditionVariableAsTagnames", false);
-            this.UseConditionVariableAsTagnames = Convert.ToBoolean(registryValueForUseConditionVariableAsTagnames, CultureInfo.InvariantCulture);
         }
 
         private bool IsMaximumCountReached()
