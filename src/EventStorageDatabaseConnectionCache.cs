@@ -428,7 +428,7 @@ namespace ArchestrAEvents.EventStorage.Contract
             string name = string.Empty;
 
             /* Exclude middleware reserved properties from unmapped table columns. Append extra properties if present */
-            foreach (NamedValue property in item.Properties.Where(s => !s.Name.Equals(mappedAlarmEventProperties.FirstOrDefault(p => p.Equals(s.Name, StringComparison.OrdinalIgnoreCase)), StringComparison.OrdinalIgnoreCase)))
+            foreach (NamedValue property in item.Properties.Where(s => !mappedAlarmEventProperties.Any(p => p.Equals(s.Name, StringComparison.OrdinalIgnoreCase))))
             {
                 name = item.GetPropertyValue(property.Name);
                 if (!string.IsNullOrEmpty(name))
