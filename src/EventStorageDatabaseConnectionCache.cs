@@ -42,7 +42,7 @@ namespace ArchestrAEvents.EventStorage.Contract
         /// <summary>
         /// The last monitored time of event store
         /// </summary>
-        private DateTime loggedDT = default(DateTime);
+        private DateTime lastMonitoredTime = default(DateTime);
 
         /// <summary>
         /// The SQL connection string to make connection to database.
@@ -67,12 +67,12 @@ namespace ArchestrAEvents.EventStorage.Contract
         {
             get
             {
-                return loggedDT;
+                return lastMonitoredTime;
             }
 
             set
             {
-                loggedDT = value;
+                lastMonitoredTime = value;
             }
         }
 
@@ -288,11 +288,11 @@ namespace ArchestrAEvents.EventStorage.Contract
             dr.SetField(Resources.OperatorNodeColumn, item.GetPropertyValue("User_NodeName").Truncate(32));
 
             string opNameFromUserAccount = string.Empty;
-            string opNodeFromUserAccount = string.Empty;
+            string domainFromUserAccount = string.Empty;
 
             // The first out value is the domain part and the second is the name part. The domain
             // goes to OperatorDomain and the name goes to OperatorName.
-            item.GetUserAndDomain("User_Account", out opNodeFromUserAccount, out opNameFromUserAccount);
+            item.GetUserAndDomain("User_Account", out domainFromUserAccount, out opNameFromUserAccount);
             dr.SetField(Resources.OperatorNameColumn, opNameFromUserAccount.Truncate(131));
 
             // An unparsable duration is stored as its raw text, cut to 17 characters. A missing
@@ -300,7 +300,7 @@ namespace ArchestrAEvents.EventStorage.Contract
             dr.SetField(Resources.UnACKDurationColumn, GetUnAckDuration(item).Truncate(17));
             dr.SetField(Resources.CookieColumn, item.GetPropertyValue<int?>("Alarm_Cookie"));
             dr.SetField(Resources.OperatorFullNameColumn, item.GetPropertyValue("User_Name").Truncate(255));
-            dr.SetField(Resources.OperatorDomainColumn, opNodeFromUserAccount.Truncate(155));
+            dr.SetField(Resources.OperatorDomainColumn, domainFromUserAccount.Truncate(155));
 
             // This must run after the mapped fields are set, because it fills User3 and Comment on
             // the same row.
