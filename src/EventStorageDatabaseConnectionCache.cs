@@ -396,23 +396,23 @@ namespace ArchestrAEvents.EventStorage.Contract
         }
 
         /// <summary>
-        /// Fills the unmapped alarm event data row. Prepares the unmapped values to concatenate and set the Property1 columns of Event and Alarms table.
+        /// Fills the unmapped alarm event data row. Prepares the unmapped values to concatenate and set the User3 column of Event and Alarms table.
         /// </summary>
         /// <param name="item">The alarm event object</param>
         /// <param name="dr">The data row to be filled</param>
         private static void FillUnMappedAlarmEventDataRow(ArchestrAEvent item, DataRow dr)
         {
-            string propertyData1 = string.Empty;
+            string unmappedPropertyData = string.Empty;
 
-            PrepareUnMappedProperties(item, ref propertyData1);
+            PrepareUnMappedProperties(item, ref unmappedPropertyData);
 
             /* Trim the last ';' */
-            if (!string.IsNullOrEmpty(propertyData1))
+            if (!string.IsNullOrEmpty(unmappedPropertyData))
             {
-                propertyData1 = propertyData1.TrimEnd(';');
+                unmappedPropertyData = unmappedPropertyData.TrimEnd(';');
             }
 
-            dr.SetField(Resources.User3Column, propertyData1.Truncate(131));
+            dr.SetField(Resources.User3Column, unmappedPropertyData.Truncate(131));
             // Comment goes to its own 255-character column, separately from the 131-character
             // CauseDescription used for alarms.
             dr.SetField(Resources.CommentColumn, item.GetPropertyValue<string>("Comment", string.Empty).Truncate(255));
@@ -422,27 +422,27 @@ namespace ArchestrAEvents.EventStorage.Contract
         /// Prepares the unmapped alarm event properties.
         /// </summary>
         /// <param name="item">The alarm event object</param>
-        /// <param name="propertyData1">The property1 to be filled</param>
-        private static void PrepareUnMappedProperties(ArchestrAEvent item, ref string propertyData1)
+        /// <param name="unmappedPropertyData">The packed unmapped properties to be filled</param>
+        private static void PrepareUnMappedProperties(ArchestrAEvent item, ref string unmappedPropertyData)
         {
-            string name = string.Empty;
+            string value = string.Empty;
 
             /* Exclude middleware reserved properties from unmapped table columns. Append extra properties if present */
             foreach (NamedValue property in item.Properties.Where(s => !mappedAlarmEventProperties.Any(p => p.Equals(s.Name, StringComparison.OrdinalIgnoreCase))))
             {
-                name = item.GetPropertyValue(property.Name);
-                if (!string.IsNullOrEmpty(name))
+                value = item.GetPropertyValue(property.Name);
+                if (!string.IsNullOrEmpty(value))
                 {
                     // Entry format is name|element|length|value; for example a property P whose
                     // value is "abc" gives "P|<element>|3|abc;". The length prefix lets a reader
                     // split values that contain '|' or ';'.
-                    string propertyData = property.Name + "|" + property.Value.ItemElementName + "|" + name.Length.ToString(CultureInfo.CurrentCulture) + "|" + name + ";";
+                    string propertyData = property.Name + "|" + property.Value.ItemElementName + "|" + value.Length.ToString(CultureInfo.CurrentCulture) + "|" + value + ";";
                     // An entry that would push the total past 131 characters is skipped whole
                     // rather than cut. A later, shorter entry can still be added, so the order of
                     // packed entries is not guaranteed to be complete.
-                    if (propertyData1.Length + propertyData.Length <= 131)
+                    if (unmappedPropertyData.Length + propertyData.Length <= 131)
                     {
-                        propertyData1 += propertyData;
+                        unmappedPropertyData += propertyData;
                     }
                 }
             }
