@@ -332,8 +332,7 @@ namespace ArchestrAEvents.EventStorage.Contract
 
         private bool IsMaximumCountReached()
         {
-            long totalCount = 0;
-            totalCount = this.GetRowCount(string.Format(CultureInfo.InvariantCulture, ArchestrAEvents.EventStorage.Contract.Properties.Resources.AlarmMasterTable, this.connection.Database));
+            long totalCount = this.GetRowCount(string.Format(CultureInfo.InvariantCulture, ArchestrAEvents.EventStorage.Contract.Properties.Resources.AlarmMasterTable, this.connection.Database));
             totalCount += this.GetRowCount(string.Format(CultureInfo.InvariantCulture, ArchestrAEvents.EventStorage.Contract.Properties.Resources.EventsTable, this.connection.Database));
 
             this.logger.Trace("Total Events And Alarms Count {0}", totalCount);

@@ -107,12 +107,11 @@ namespace ArchestrAEvents.EventStorage.Contract
             const long MillisecondsInAMinute = 60 * 1000;
             const long MillisecondsInASecond = 1000;
 
-            long ms = milliseconds;
-            long days = ms / MillisecondsInADay;
-            long hrs = (ms - (days * MillisecondsInADay)) / MillisecondsInAnHour;
-            long mins = (ms - (days * MillisecondsInADay) - (hrs * MillisecondsInAnHour)) / MillisecondsInAMinute;
-            long sec = (ms - (days * MillisecondsInADay) - (hrs * MillisecondsInAnHour) - (mins * MillisecondsInAMinute)) / MillisecondsInASecond;
-            long msec = ms - (days * MillisecondsInADay) - (hrs * MillisecondsInAnHour) - (mins * MillisecondsInAMinute) - (sec * MillisecondsInASecond);
+            long days = milliseconds / MillisecondsInADay;
+            long hrs = (milliseconds - (days * MillisecondsInADay)) / MillisecondsInAnHour;
+            long mins = (milliseconds - (days * MillisecondsInADay) - (hrs * MillisecondsInAnHour)) / MillisecondsInAMinute;
+            long sec = (milliseconds - (days * MillisecondsInADay) - (hrs * MillisecondsInAnHour) - (mins * MillisecondsInAMinute)) / MillisecondsInASecond;
+            long msec = milliseconds - (days * MillisecondsInADay) - (hrs * MillisecondsInAnHour) - (mins * MillisecondsInAMinute) - (sec * MillisecondsInASecond);
 
             return days.ToString("D3", CultureInfo.CurrentCulture) + " " + hrs.ToString("D2", CultureInfo.CurrentCulture) + ":" + mins.ToString("D2", CultureInfo.CurrentCulture) + ":" + sec.ToString("D2", CultureInfo.CurrentCulture) + "." + msec.ToString("D3", CultureInfo.CurrentCulture);
         }
@@ -692,10 +691,8 @@ namespace ArchestrAEvents.EventStorage.Contract
         /// <returns>The property value of TPropertyType or default(TPropertyType)</returns>
         private static TPropertyType GetPropertyValue<TPropertyType>(ArchestrAEvent item, string newProperty, string oldProperty = null)
         {
-            TPropertyType value = default(TPropertyType);
-
             /* First get the new property which may be renamed from the old property, if not then try the old one */
-            value = item.GetPropertyValue<TPropertyType>(newProperty);
+            TPropertyType value = item.GetPropertyValue<TPropertyType>(newProperty);
 
             // For a non-nullable value type the value is never null, so the old name is consulted
             // only for reference or nullable types.
