@@ -399,7 +399,7 @@ namespace ArchestrAEvents.EventStorage.Contract
                     {
                         ParameterName = "@Alarms",
                         SqlDbType = SqlDbType.Structured,
-                        Value = dataSet.Tables["Alarms"],
+                        Value = dataSet.Tables[EventStorageDatabaseConnectionCache.AlarmsTableName],
                     };
                     sqlCommand.Parameters.Add(parameter);
 
@@ -407,7 +407,7 @@ namespace ArchestrAEvents.EventStorage.Contract
                     {
                         ParameterName = "@Events",
                         SqlDbType = SqlDbType.Structured,
-                        Value = dataSet.Tables["Events"],
+                        Value = dataSet.Tables[EventStorageDatabaseConnectionCache.EventsTableName],
                     };
                     sqlCommand.Parameters.Add(parameter);
 
@@ -450,7 +450,7 @@ namespace ArchestrAEvents.EventStorage.Contract
                 }
 
                 var rowVal = Convert.ToInt32(rowMatch.Value.Substring(4, rowMatch.Value.Length - 5));
-                var eventTable = ds.Tables["Events"];
+                var eventTable = ds.Tables[EventStorageDatabaseConnectionCache.EventsTableName];
                 if (eventTable == null)
                 {
                     return;
@@ -461,8 +461,8 @@ namespace ArchestrAEvents.EventStorage.Contract
                 var eventRow = eventTable.AsEnumerable().ElementAt(rowVal - 1);
                 this.logger.Trace("Error while storing events - EventTime={0} TagName={1} EventValue={2}",
                                   eventRow.Field<DateTime>(eventTable.Columns[ArchestrAEvents.EventStorage.Contract.Properties.Resources.EventTimeColumn]).ToString(),
-                                  eventRow.Field<string>(eventTable.Columns["TagName"]),
-                                  eventRow.Field<double?>(eventTable.Columns["EventValue"]));
+                                  eventRow.Field<string>(eventTable.Columns[ArchestrAEvents.EventStorage.Contract.Properties.Resources.TagNameColumn]),
+                                  eventRow.Field<double?>(eventTable.Columns[ArchestrAEvents.EventStorage.Contract.Properties.Resources.EventValueColumn]));
             }
             catch
             {
