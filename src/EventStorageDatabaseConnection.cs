@@ -14,6 +14,7 @@ namespace ArchestrAEvents.EventStorage.Contract
     using System.Threading.Tasks;
     using ArchestrAAlarmsAndEvents.Logger;
     using ArchestrAEvents.Contract;
+    using ArchestrAEvents.EventStorage.Contract.Properties;
     using Microsoft.Win32;
 
     /// <summary>
@@ -111,7 +112,7 @@ namespace ArchestrAEvents.EventStorage.Contract
                 error = null;
                 if (this.connection != null)
                 {
-                    if (this.connection.State == System.Data.ConnectionState.Open)
+                    if (this.connection.State == ConnectionState.Open)
                     {
                         this.connection.Close();
                     }
@@ -155,8 +156,8 @@ namespace ArchestrAEvents.EventStorage.Contract
             {
                 // The cache must be set before any other member is used. Most members read through
                 // it without checking for null.
-                this.eventStorageDatabaseConnectionCache = sharedCache ?? throw new ArgumentNullException("sharedCache", ArchestrAEvents.EventStorage.Contract.Properties.Resources.CacheArgumentNull);
-                this.logger = ArchestrALogger.GetInstance(ArchestrAEvents.EventStorage.Contract.Properties.Resources.LoggerIdentity);
+                this.eventStorageDatabaseConnectionCache = sharedCache ?? throw new ArgumentNullException("sharedCache", Resources.CacheArgumentNull);
+                this.logger = ArchestrALogger.GetInstance(Resources.LoggerIdentity);
 
                 using (var registryKey = Registry.LocalMachine.OpenSubKey(
                                       "SOFTWARE\\ArchestrA\\Historian\\Programs\\aahEventStorage",
@@ -198,7 +199,7 @@ namespace ArchestrAEvents.EventStorage.Contract
 
             if (this.eventStorageDatabaseConnectionCache == null)
             {
-                error = ArchestrAEvents.EventStorage.Contract.Properties.Resources.EventCacheStoreNotAvailble;
+                error = Resources.EventCacheStoreNotAvailble;
                 return false;
             }
 
@@ -332,8 +333,8 @@ namespace ArchestrAEvents.EventStorage.Contract
 
         private bool IsMaximumCountReached()
         {
-            long totalCount = this.GetRowCount(string.Format(CultureInfo.InvariantCulture, ArchestrAEvents.EventStorage.Contract.Properties.Resources.AlarmMasterTable, this.connection.Database));
-            totalCount += this.GetRowCount(string.Format(CultureInfo.InvariantCulture, ArchestrAEvents.EventStorage.Contract.Properties.Resources.EventsTable, this.connection.Database));
+            long totalCount = this.GetRowCount(string.Format(CultureInfo.InvariantCulture, Resources.AlarmMasterTable, this.connection.Database));
+            totalCount += this.GetRowCount(string.Format(CultureInfo.InvariantCulture, Resources.EventsTable, this.connection.Database));
 
             this.logger.Trace("Total Events And Alarms Count {0}", totalCount);
             // The limit compares the sum of the alarm master rows and the event rows, not each
@@ -350,12 +351,12 @@ namespace ArchestrAEvents.EventStorage.Contract
         {
             long count = 0;
 
-            using (SqlCommand sqlCommand = new SqlCommand(ArchestrAEvents.EventStorage.Contract.Properties.Resources.GetRowCount, this.connection))
+            using (SqlCommand sqlCommand = new SqlCommand(Resources.GetRowCount, this.connection))
             {
                 sqlCommand.CommandType = CommandType.Text;
                 SqlParameter parameter = new SqlParameter()
                 {
-                    ParameterName = ArchestrAEvents.EventStorage.Contract.Properties.Resources.ParameterTableName,
+                    ParameterName = Resources.ParameterTableName,
                     SqlDbType = SqlDbType.NVarChar,
                     Value = tableName
                 };
@@ -389,7 +390,7 @@ namespace ArchestrAEvents.EventStorage.Contract
                 // that the procedure expects.
                 dataSet = this.eventStorageDatabaseConnectionCache.GetEventDataSet(batch);
 
-                using (SqlCommand sqlCommand = new SqlCommand(ArchestrAEvents.EventStorage.Contract.Properties.Resources.InsertAlarmsAndEventsProcedure, this.connection, sqlTransaction))
+                using (SqlCommand sqlCommand = new SqlCommand(Resources.InsertAlarmsAndEventsProcedure, this.connection, sqlTransaction))
                 {
                     //// Set the command object so it knows to execute a stored procedure
                     sqlCommand.CommandType = CommandType.StoredProcedure;
@@ -460,9 +461,9 @@ namespace ArchestrAEvents.EventStorage.Contract
                 // Events table.
                 var eventRow = eventTable.AsEnumerable().ElementAt(rowVal - 1);
                 this.logger.Trace("Error while storing events - EventTime={0} TagName={1} EventValue={2}",
-                                  eventRow.Field<DateTime>(eventTable.Columns[ArchestrAEvents.EventStorage.Contract.Properties.Resources.EventTimeColumn]).ToString(),
-                                  eventRow.Field<string>(eventTable.Columns[ArchestrAEvents.EventStorage.Contract.Properties.Resources.TagNameColumn]),
-                                  eventRow.Field<double?>(eventTable.Columns[ArchestrAEvents.EventStorage.Contract.Properties.Resources.EventValueColumn]));
+                                  eventRow.Field<DateTime>(eventTable.Columns[Resources.EventTimeColumn]).ToString(),
+                                  eventRow.Field<string>(eventTable.Columns[Resources.TagNameColumn]),
+                                  eventRow.Field<double?>(eventTable.Columns[Resources.EventValueColumn]));
             }
             catch
             {
@@ -505,7 +506,7 @@ namespace ArchestrAEvents.EventStorage.Contract
                         // On a deadlock the attempt is repeated at the same batch size, with no
                         // limit on the number of tries. The transaction was already rolled back in
                         // StoreEvents, so repeating the attempt does not insert duplicates.
-                        System.Threading.Thread.Sleep(200);
+                        Thread.Sleep(200);
                         continue; // do not break, will retry execution after sleep period
                     }
                     else

@@ -6,6 +6,7 @@ namespace ArchestrAEvents.EventStorage.Contract
     using System.Data;
     using System.Data.Common;
     using System.Data.SqlClient;
+    using System.Diagnostics.CodeAnalysis;
     using System.Globalization;
     using System.Linq;
     using ArchestrAAlarmsAndEvents.Logger;
@@ -169,7 +170,7 @@ namespace ArchestrAEvents.EventStorage.Contract
         /// <param name="connectionString">The connection string to connect to aaEventStore</param>
         /// <param name="error">Error value if any</param>
         /// <returns>Returns true if no error, false otherwise</returns>
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031", Justification = "This method will not throw any new exception", Scope = "Just for this method")]
+        [SuppressMessage("Microsoft.Design", "CA1031", Justification = "This method will not throw any new exception", Scope = "Just for this method")]
         public bool Initialize(string connectionString, out string error)
         {
             error = string.Empty;

@@ -5,6 +5,7 @@ namespace ArchestrAEvents.EventStorage.Contract
     using System;
     using System.Globalization;
     using System.Linq;
+    using System.Text;
 
     /// <summary>
     /// Extension Methods
@@ -230,7 +231,7 @@ namespace ArchestrAEvents.EventStorage.Contract
             }
             else
             {
-                System.Text.StringBuilder stringbuilder = new System.Text.StringBuilder();
+                StringBuilder stringbuilder = new StringBuilder();
 
                 // Fields go out in the order {9},{0}..{8}, so each line starts with the logging
                 // time (DateTime.Now) and then the event Id with dashes removed and upper-cased,
