@@ -31,9 +31,9 @@ namespace ArchestrAEvents.EventStorage.Contract
         internal const string EventsTableName = "Events";
 
         /// <summary>
-        /// Whether to use conditional variable as tagnames, this will be used in alarm store
+        /// Whether to use condition variable as tagnames, this will be used in alarm store
         /// </summary>
-        private static bool useConditionalVariableAsTagnames = false;
+        private static bool useConditionVariableAsTagnames = false;
 
         /// <summary>
         /// The properties that are mapped to dedicated database columns
@@ -78,17 +78,17 @@ namespace ArchestrAEvents.EventStorage.Contract
         }
 
         /// <summary>
-        /// Gets or sets a value indicating whether to use conditional variable as tagnames for alarm store
+        /// Gets or sets a value indicating whether to use condition variable as tagnames for alarm store
         /// </summary>
         public bool UseConditionVariableAsTagnames
         {
             get
             {
-                return useConditionalVariableAsTagnames;
+                return useConditionVariableAsTagnames;
             }
             set
             {
-                useConditionalVariableAsTagnames = value;
+                useConditionVariableAsTagnames = value;
             }
         }
 
@@ -239,8 +239,8 @@ namespace ArchestrAEvents.EventStorage.Contract
             string sourceConditionVariable = item.GetPropertyValue<string>("Source_ConditionVariable", string.Empty);
             string sourceProcessVariable = item.GetPropertyValue<string>("Source_ProcessVariable", string.Empty);
 
-            /* When ConditionVariable is present and ConditionVariale is set to true and ProcessVariable is empty, then use ConditionVariable else ProcessVariable */
-            string tagname = useConditionalVariableAsTagnames || string.IsNullOrWhiteSpace(sourceProcessVariable) ? sourceConditionVariable : sourceProcessVariable;
+            /* When UseConditionVariableAsTagnames is true or ProcessVariable is empty, then use ConditionVariable else ProcessVariable */
+            string tagname = useConditionVariableAsTagnames || string.IsNullOrWhiteSpace(sourceProcessVariable) ? sourceConditionVariable : sourceProcessVariable;
 
             /* Alarmtype property holds true event type */
             string trueEventType = item.Type;

@@ -21,7 +21,7 @@ namespace ArchestrAEvents.EventStorage.Contract
         DateTime LastMonitoredTime { get; set; }
 
         /// <summary>
-        /// Gets or sets a value indicating whether to use conditional variable as tagnames for alarm store
+        /// Gets or sets a value indicating whether to use condition variable as tagnames for alarm store
         /// </summary>
         bool UseConditionVariableAsTagnames { get; set; }
 
