@@ -125,12 +125,12 @@ namespace ArchestrAEvents.EventStorage.Contract
 
                     if (domainAndUser.Contains(@"\"))
                     {
-                        var temp = domainAndUser.Split(new char[] { '\\' });
+                        var domainAndUserParts = domainAndUser.Split(new char[] { '\\' });
 
-                        if (temp.Length == 2)
+                        if (domainAndUserParts.Length == 2)
                         {
-                            domainName = temp[0];
-                            userName = temp[1];
+                            domainName = domainAndUserParts[0];
+                            userName = domainAndUserParts[1];
                         }
                     }
                     else
