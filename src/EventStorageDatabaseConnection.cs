@@ -527,7 +527,7 @@ namespace ArchestrAEvents.EventStorage.Contract
 
             // Only a timeout leads here. The batch size halves on each retry, so 4000 becomes
             // 2000, then 1000, and so on, down to 50 or less.
-            if (retry && batchSize > 50)
+            if (retry)
             {
                 this.logger.Trace("Retrying {0} events with batch size {1} ", eventBatchCount, batchSize / 2);
                 // The whole input is sent again, not just the part that timed out. This is
